@@ -19,7 +19,7 @@ namespace Dravarel.Todo.Avalonia;
 /// Desktop host: loads settings, starts the embedded web server in the background, and keeps the
 /// main window alive in the tray. Only the tray's exit command actually ends the app.
 /// </summary>
-public class App : Application
+public class App : global::Avalonia.Application
 {
     private AppSettings _appSettings = null!;
     private IEmbeddedWebServerService? _webServer;

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.WebView.Desktop;
+using Dravarel.Todo.Avalonia.Services;
 
 namespace Dravarel.Todo.Avalonia;
 
@@ -10,8 +11,11 @@ sealed class Program
     // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
     // yet and stuff might break.
     [STAThread]
-    public static void Main(string[] args) => BuildAvaloniaApp()
-        .StartWithClassicDesktopLifetime(args);
+    public static void Main(string[] args)
+    {
+        EmbeddedWebServerServiceFactory.SetFactory(settings => new EmbeddedWebServerService(settings));
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
 
     // Avalonia configuration, don't remove; also used by visual designer.
     public static AppBuilder BuildAvaloniaApp()

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Dravarel.Todo.Application;
+using Dravarel.Todo.Application.CloudSync;
 using Dravarel.Todo.Application.Data;
 using Dravarel.Todo.Application.DynamicApi;
 using Dravarel.Todo.Avalonia.Models;
@@ -68,6 +69,7 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
 
         // 添加应用服务（数据库和业务服务）
         builder.Services.AddApplicationServices(_appSettings.WebServer.ConnectionString);
+        builder.Services.AddCloudSyncServer();
 
         // 添加 CORS 支持（仅允许应用自身的前端来源）
         builder.Services.AddCors(options =>
@@ -104,6 +106,7 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
         // 使用动态 API
         app.UseDynamicApi();
         app.MapControllers();
+        app.MapCloudSyncEndpoints();
 
         // The field is assigned before awaiting, so IsRunning is already true while Kestrel
         // starts.
@@ -200,6 +203,25 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
             
             var fileProvider = new PhysicalFileProvider(wwwrootPath);
 
+            // SPA 回退：对于不存在的路径（非 API、非文件），返回 index.html。
+            // It runs ahead of UseDefaultFiles/UseStaticFiles so that they serve the rewritten path.
+            app.Use(async (context, next) =>
+            {
+                if (context.Request.Path.HasValue)
+                {
+                    var path = context.Request.Path.Value;
+                    // 排除 API 请求、静态资源和已知文件类型
+                    if (path != "/" && 
+                        !path.StartsWith("/assets", StringComparison.OrdinalIgnoreCase) &&
+                        !path.StartsWith("/api", StringComparison.OrdinalIgnoreCase) &&
+                        string.IsNullOrEmpty(Path.GetExtension(path)))
+                    {
+                        context.Request.Path = "/index.html";
+                    }
+                }
+                await next();
+            });
+
             // 使用文件提供者作为默认文件系统 - 优先查找 index.html
             var defaultFilesOptions = new DefaultFilesOptions
             {
@@ -224,24 +246,6 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
                 }
             };
             app.UseStaticFiles(staticFileOptions);
-
-            // SPA 回退：对于不存在的路径（非 API、非文件），返回 index.html
-            app.Use(async (context, next) =>
-            {
-                if (context.Request.Path.HasValue)
-                {
-                    var path = context.Request.Path.Value;
-                    // 排除 API 请求、静态资源和已知文件类型
-                    if (path != "/" && 
-                        !path.StartsWith("/assets", StringComparison.OrdinalIgnoreCase) &&
-                        !path.StartsWith("/api", StringComparison.OrdinalIgnoreCase) &&
-                        string.IsNullOrEmpty(Path.GetExtension(path)))
-                    {
-                        context.Request.Path = "/index.html";
-                    }
-                }
-                await next();
-            });
 
             Console.WriteLine($"[EmbeddedWebServer] Serving static files from: {wwwrootPath}");
         }

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Dravarel.Todo.Avalonia.Models;
 using Dravarel.Todo.Avalonia.Services;
-using WebViewCore.Configurations;
 
 namespace Dravarel.Todo.Avalonia.Views;
 

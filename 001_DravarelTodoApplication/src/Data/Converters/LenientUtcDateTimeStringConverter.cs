@@ -37,21 +37,22 @@ public sealed class LenientUtcDateTimeStringConverter : ValueConverter<DateTime,
             const long maxUnixMs = 253402300799999L;
             const long maxUnixSec = 253402300799L;
 
-            // Some historical sqlite rows may store ticks/unix-ms as raw INTEGER.
-            // Interpret these defensively at read time instead of throwing.
+            // Some historical sqlite rows may store ticks/unix-s/unix-ms as raw INTEGER.
+            // Interpret these defensively at read time instead of throwing. Seconds are tried
+            // before milliseconds, since every seconds value also lies in the milliseconds range.
             if (epoch >= DateTime.MinValue.Ticks && epoch <= DateTime.MaxValue.Ticks && epoch >= 10000000000000L)
             {
                 return new DateTime(epoch, DateTimeKind.Utc);
             }
 
-            if (epoch >= 0L && epoch <= maxUnixMs)
-            {
-                return DateTimeOffset.FromUnixTimeMilliseconds(epoch).UtcDateTime;
-            }
-
             if (epoch >= 0L && epoch <= maxUnixSec)
             {
                 return DateTimeOffset.FromUnixTimeSeconds(epoch).UtcDateTime;
+            }
+
+            if (epoch >= 0L && epoch <= maxUnixMs)
+            {
+                return DateTimeOffset.FromUnixTimeMilliseconds(epoch).UtcDateTime;
             }
         }
 

@@ -1,0 +1,8 @@
+namespace Dravarel.Todo.Core.Entities;
+
+public enum TaskPriority
+{
+    Low,
+    Medium,
+    High
+}
