@@ -99,9 +99,10 @@ public class App : global::Avalonia.Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             _webServer = EmbeddedWebServerServiceFactory.Create(_appSettings);
-            // Fire-and-forget, so the window opens without waiting for the server. A start failure
-            // is only logged, and the page may then load with no server behind it.
-            _ = Task.Run(async () =>
+            // Started on the thread pool and waited for, so the server is listening before the web
+            // view navigates to it. A start failure is only logged, and the page may then load with
+            // no server behind it.
+            Task.Run(async () =>
             {
                 try
                 {
@@ -111,7 +112,7 @@ public class App : global::Avalonia.Application
                 {
                     Console.WriteLine($"[{nameof(App)}] Web server start failed: {ex}");
                 }
-            });
+            }).Wait();
 
             _hotKeySettingsService = new HotKeySettingsService(_appSettings);
             _hotKeyConfig = _hotKeySettingsService.GetConfig();
