@@ -170,8 +170,9 @@ public class App : global::Avalonia.Application
             };
 
             desktop.MainWindow = _mainWindow;
-            // Teardown order: keyboard handler, then hotkey, then web server.
-            desktop.Exit += async (_, e) =>
+            // Teardown order: keyboard handler, then hotkey, then web server, which is waited for so
+            // that it is released before the process ends.
+            desktop.Exit += (_, e) =>
             {
                 // 停止并释放键盘处理器
                 _keyboardHandler?.Dispose();
@@ -189,7 +190,7 @@ public class App : global::Avalonia.Application
 
                 if (_webServer != null)
                 {
-                    await _webServer.StopAsync();
+                    Task.Run(_webServer.StopAsync).Wait();
                 }
             };
         }

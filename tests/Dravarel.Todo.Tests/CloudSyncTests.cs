@@ -36,7 +36,7 @@ public class CloudSyncTests
 
         var (syncStatus, _) = await server.SendAsync(HttpMethod.Post, "/sync", new
         {
-            upserts = new object[] { new { id = ids["one"], title = " one, edited ", isCompleted = true }, new { title = "four", priority = 2 } },
+            upserts = new object[] { new { id = ids["one"], title = " one, edited ", isCompleted = true }, new { title = "four", priority = 2, parentTaskId = ids["three"] } },
             deletes = new[] { ids["two"] }
         }, token);
         Assert.Equal(HttpStatusCode.OK, syncStatus);
@@ -48,6 +48,7 @@ public class CloudSyncTests
         Assert.True((bool)list[2]!["isCompleted"]!);
         Assert.Equal(ids["one"], (int)list[2]!["id"]!);
         Assert.Equal(2, (int)list[0]!["priority"]!);
+        Assert.Equal(ids["three"], (int?)list[0]!["parentTaskId"]);
 
         var (_, policy) = await server.SendAsync(HttpMethod.Get, "/security/policy", token: token);
         Assert.False((bool)policy!["allowPersist"]!);
@@ -130,7 +131,7 @@ public class CloudSyncTests
     }
 
     [Fact]
-    public async Task Sync_DropsBlankTitles_IgnoresDuplicateAndForeignDeletes_NeverEditsAnotherUsersTask()
+    public async Task Sync_DropsBlankTitles_IgnoresDuplicateAndForeignDeletes_NeverEditsOrLinksUnderAnotherUsersTask()
     {
         await using var server = await RunningServer.StartAsync();
         var token = await AdminWithSyncAllowedAsync(server);
@@ -148,13 +149,14 @@ public class CloudSyncTests
 
         var (status, second) = await server.SendAsync(HttpMethod.Post, "/sync", new
         {
-            upserts = new object[] { new { id = foreign.Id, title = "hijack" } },
+            upserts = new object[] { new { id = foreign.Id, title = "hijack" }, new { title = "child", parentTaskId = foreign.Id } },
             deletes = new[] { mineId, mineId, foreign.Id, 9999 }
         }, token);
         Assert.Equal(HttpStatusCode.OK, status);
-        var hijack = second!["tasks"]!.AsArray().Single();
-        Assert.Equal("hijack", (string?)hijack!["title"]);
-        Assert.NotEqual(foreign.Id, (int)hijack["id"]!);
+        var tasks = second!["tasks"]!.AsArray();
+        Assert.Equal(["child", "hijack"], tasks.Select(t => (string)t!["title"]!).Order());
+        Assert.NotEqual(foreign.Id, (int)tasks.Single(t => (string?)t!["title"] == "hijack")!["id"]!);
+        Assert.Null(tasks.Single(t => (string?)t!["title"] == "child")!["parentTaskId"]);
 
         await using (var db = server.CreateDbContext())
         {

@@ -31,17 +31,20 @@ public class HotKeySettingsServiceTests
     }
 
     [Fact]
-    public void SavedConfig_IsReadBackByANewService()
+    public void SavedConfig_IsReadBackByANewService_AndByTheSavingOne()
     {
         UseFreshDataFolder();
         var config = new HotKeySettingsService(Settings()).GetConfig();
         config.Key = "K";
         config.IsEnabled = true;
-        new HotKeySettingsService(Settings()).SaveConfig(config);
+        var saving = new HotKeySettingsService(Settings());
+        saving.GetConfig();
+        saving.SaveConfig(config);
 
         var loaded = new HotKeySettingsService(Settings()).GetConfig();
 
         Assert.Equal(("Control,Shift", "K", true), (loaded.Modifiers, loaded.Key, loaded.IsEnabled));
+        Assert.Same(config, saving.GetConfig());
     }
 
     [Fact]

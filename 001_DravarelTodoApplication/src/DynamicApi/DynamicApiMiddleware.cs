@@ -422,24 +422,25 @@ public class DynamicApiMiddleware
             }
         }
 
-        // Awaiting the Task rethrows its own exception, so KeyNotFoundException and
-        // ArgumentException reach the status mapping unwrapped. Result is read by reflection
-        // because the Task's type argument is only known at run time.
-        var result = method.Invoke(service, args.ToArray());
+        // Exceptions thrown before the Task is returned are not wrapped, and awaiting the Task
+        // rethrows its own exception, so KeyNotFoundException and ArgumentException reach the
+        // status mapping unwrapped. Result is read by reflection because the Task's type argument
+        // is only known at run time; a plain Task has no result.
+        var result = method.Invoke(service, BindingFlags.DoNotWrapExceptions, null, args.ToArray(), null);
         if (result is Task task)
         {
             await task;
             var taskType = task.GetType();
             var resultProperty = taskType.GetProperty("Result");
-            return resultProperty?.GetValue(task);
+            return method.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
         }
 
         return result;
     }
 
     /// <summary>
-    /// Any Nullable&lt;T&gt; counts as simple, whatever T is. Types that ConvertValue does not name
-    /// go through Convert.ChangeType.
+    /// Any Nullable&lt;T&gt; counts as simple, whatever T is. Enums that ConvertValue does not name
+    /// go through Enum.Parse, other types through Convert.ChangeType to T.
     /// </summary>
     private bool IsSimpleType(Type type)
     {
@@ -453,9 +454,9 @@ public class DynamicApiMiddleware
 
     /// <summary>
     /// Sources are tried in this order: a positional id or parentTaskId, then the query string by
-    /// parameter name, then segment 2 of the full path (0 is "api", 1 is the service). Empty values
-    /// count as absent. A missing non-nullable value type throws and gives 400, while reference and
-    /// nullable types bind null.
+    /// parameter name, then segment 2 of the full path (0 is "api", 1 is the service) unless it names
+    /// the method. Empty values count as absent. A missing non-nullable value type throws and gives
+    /// 400, while reference and nullable types bind null.
     /// </summary>
     private object? BindParameterFromQueryOrPath(ParameterInfo param, HttpContext context)
     {
@@ -479,7 +480,8 @@ public class DynamicApiMiddleware
             var actionName = pathSegments.Length > 3 ? pathSegments[3] : null;
             var idValue = pathSegments[2];
             var currentMethod = param.Member as MethodInfo;
-            if (currentMethod != null && currentMethod.GetParameters().Length == 1)
+            if (currentMethod != null && currentMethod.GetParameters().Length == 1 &&
+                !MatchesRoute(currentMethod, [idValue]) && !MatchesRoute(currentMethod, [idValue + "Tasks"]))
             {
                 return ConvertValue(idValue, param.ParameterType);
             }
@@ -522,7 +524,11 @@ public class DynamicApiMiddleware
             if (targetType == typeof(Guid) || targetType == typeof(Guid?))
                 return Guid.Parse(value);
 
-            return Convert.ChangeType(value, targetType);
+            var underlyingType = Nullable.GetUnderlyingType(targetType) ?? targetType;
+            if (underlyingType.IsEnum)
+                return Enum.Parse(underlyingType, value, true);
+
+            return Convert.ChangeType(value, underlyingType);
         }
         catch
         {

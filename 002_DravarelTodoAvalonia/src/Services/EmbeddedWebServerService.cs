@@ -108,10 +108,10 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
         app.MapControllers();
         app.MapCloudSyncEndpoints();
 
-        // The field is assigned before awaiting, so IsRunning is already true while Kestrel
-        // starts.
+        // The field is assigned once Kestrel has started, so a failed start leaves IsRunning false
+        // and a later StartAsync tries again.
+        await app.StartAsync();
         _webApp = app;
-        await _webApp.StartAsync();
     }
 
     /// <summary>

@@ -10,8 +10,8 @@ public sealed class HotKeySettingsService : IHotKeySettingsService
     private const string SettingsFileName = "hotkey.json";
     private readonly AppSettings _appSettings;
     /// <summary>
-    /// The first result is kept and returned on every call, so callers share one instance.
-    /// ResetToDefault relies on this.
+    /// The first result, or the last config saved, is returned on every call, so callers share one
+    /// instance. ResetToDefault relies on this.
     /// </summary>
     private HotKeyConfig? _cached;
 
@@ -63,10 +63,7 @@ public sealed class HotKeySettingsService : IHotKeySettingsService
         File.WriteAllText(settingsPath, json);
         
         // 更新缓存
-        if (_cached is null)
-        {
-            _cached = config;
-        }
+        _cached = config;
     }
 
     /// <summary>

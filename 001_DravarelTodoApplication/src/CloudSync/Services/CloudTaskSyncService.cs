@@ -69,6 +69,15 @@ public class CloudTaskSyncService
                     continue;
                 }
 
+                // A parent that is not one of the caller's tasks is dropped, so no task is linked
+                // under another user's task.
+                var parentTaskId = upsert.ParentTaskId.HasValue &&
+                    await _dbContext.Tasks.AnyAsync(
+                        t => t.UserId == userId && t.Id == upsert.ParentTaskId.Value,
+                        cancellationToken)
+                    ? upsert.ParentTaskId
+                    : null;
+
                 if (upsert.Id.HasValue)
                 {
                     // The UserId filter stops an upsert from editing another user's task by id.
@@ -81,7 +90,7 @@ public class CloudTaskSyncService
                         existing.Title = upsert.Title.Trim();
                         existing.Priority = upsert.Priority;
                         existing.IsCompleted = upsert.IsCompleted;
-                        existing.ParentTaskId = upsert.ParentTaskId;
+                        existing.ParentTaskId = parentTaskId;
                         // Only edits bump UpdatedAt. CreatedAt stays as it was.
                         existing.UpdatedAt = DateTime.UtcNow;
                         continue;
@@ -96,7 +105,7 @@ public class CloudTaskSyncService
                     IsCompleted = upsert.IsCompleted,
                     CreatedAt = DateTime.UtcNow,
                     UpdatedAt = DateTime.UtcNow,
-                    ParentTaskId = upsert.ParentTaskId
+                    ParentTaskId = parentTaskId
                 });
             }
         }

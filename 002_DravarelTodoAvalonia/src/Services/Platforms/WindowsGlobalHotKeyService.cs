@@ -29,6 +29,13 @@ public sealed class WindowsGlobalHotKeyService : IGlobalHotKeyService, IDisposab
     [DllImport("user32.dll")]
     private static extern sbyte GetMessage(out Msg lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
 
+    /// <summary>
+    /// Called once with PM_NOREMOVE before the thread signals, so that it has a message queue for
+    /// PostThreadMessage to reach.
+    /// </summary>
+    [DllImport("user32.dll")]
+    private static extern bool PeekMessage(out Msg lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
+
     [DllImport("user32.dll")]
     private static extern bool TranslateMessage(ref Msg lpMsg);
 
@@ -71,6 +78,8 @@ public sealed class WindowsGlobalHotKeyService : IGlobalHotKeyService, IDisposab
     // 消息常量
     private const uint WmHotKey = 0x0312;
     private const uint WmQuit = 0x0012;
+    private const uint WmUser = 0x0400;
+    private const uint PmNoRemove = 0x0000;
     /// <summary>
     /// Posted by InvokeOnHotKeyThread, with wParam holding the key into _actions.
     /// </summary>
@@ -211,8 +220,10 @@ public sealed class WindowsGlobalHotKeyService : IGlobalHotKeyService, IDisposab
     /// </summary>
     private void MessageLoop()
     {
-        // Must be set before the signal; StartThreadIfNeeded reads it right after Wait.
+        // Must be set, and the queue created, before the signal; StartThreadIfNeeded returns right
+        // after Wait and the first post follows.
         _threadId = GetCurrentThreadId();
+        PeekMessage(out _, IntPtr.Zero, WmUser, WmUser, PmNoRemove);
         _threadStarted?.Set();
 
         while (GetMessage(out var msg, IntPtr.Zero, 0, 0) != 0)
