@@ -99,7 +99,7 @@ public static class CloudSyncEndpointExtensions
             return CloudApiErrors.Unauthorized("Unauthorized.");
         }
 
-        if (!httpContext.User.HasPermission("tasks:read"))
+        if (!httpContext.User.HasPermission(CloudPermissions.TasksRead))
         {
             return CloudApiErrors.Forbidden("Forbidden.");
         }
@@ -120,7 +120,7 @@ public static class CloudSyncEndpointExtensions
             return CloudApiErrors.Unauthorized("Unauthorized.");
         }
 
-        if (!httpContext.User.HasPermission("sync:write"))
+        if (!httpContext.User.HasPermission(CloudPermissions.SyncWrite))
         {
             return CloudApiErrors.Forbidden("Forbidden.");
         }
@@ -145,7 +145,7 @@ public static class CloudSyncEndpointExtensions
             return CloudApiErrors.Unauthorized("Unauthorized.");
         }
 
-        if (!httpContext.User.HasPermission("policy:read"))
+        if (!httpContext.User.HasPermission(CloudPermissions.PolicyRead))
         {
             return CloudApiErrors.Forbidden("Forbidden.");
         }
@@ -166,7 +166,7 @@ public static class CloudSyncEndpointExtensions
             return CloudApiErrors.Unauthorized("Unauthorized.");
         }
 
-        if (!httpContext.User.HasPermission("policy:write"))
+        if (!httpContext.User.HasPermission(CloudPermissions.PolicyWrite))
         {
             return CloudApiErrors.Forbidden("Forbidden.");
         }

@@ -19,17 +19,17 @@ public static class CloudSyncServiceCollectionExtensions
         services.AddScoped<SecurityPolicyService>();
 
         services
-            .AddAuthentication("CloudSession")
-            .AddScheme<AuthenticationSchemeOptions, SessionAuthenticationHandler>("CloudSession", _ => { });
+            .AddAuthentication(SessionAuthenticationDefaults.Scheme)
+            .AddScheme<AuthenticationSchemeOptions, SessionAuthenticationHandler>(SessionAuthenticationDefaults.Scheme, _ => { });
 
         services.AddAuthorization(options =>
         {
-            options.AddPolicy("tasks:read", p => p.RequireClaim("perm", "tasks:read"));
-            options.AddPolicy("tasks:write", p => p.RequireClaim("perm", "tasks:write"));
-            options.AddPolicy("sync:write", p => p.RequireClaim("perm", "sync:write"));
-            options.AddPolicy("policy:read", p => p.RequireClaim("perm", "policy:read"));
-            options.AddPolicy("policy:write", p => p.RequireClaim("perm", "policy:write"));
-            options.AddPolicy("users:manage", p => p.RequireClaim("perm", "users:manage"));
+            options.AddPolicy(CloudPermissions.TasksRead, p => p.RequireClaim(CloudClaims.Permission, CloudPermissions.TasksRead));
+            options.AddPolicy(CloudPermissions.TasksWrite, p => p.RequireClaim(CloudClaims.Permission, CloudPermissions.TasksWrite));
+            options.AddPolicy(CloudPermissions.SyncWrite, p => p.RequireClaim(CloudClaims.Permission, CloudPermissions.SyncWrite));
+            options.AddPolicy(CloudPermissions.PolicyRead, p => p.RequireClaim(CloudClaims.Permission, CloudPermissions.PolicyRead));
+            options.AddPolicy(CloudPermissions.PolicyWrite, p => p.RequireClaim(CloudClaims.Permission, CloudPermissions.PolicyWrite));
+            options.AddPolicy(CloudPermissions.UsersManage, p => p.RequireClaim(CloudClaims.Permission, CloudPermissions.UsersManage));
         });
 
         return services;

@@ -149,7 +149,6 @@ public class DynamicApiMiddleware
         if (pathSegments.Length >= 2 && httpMethod == "PATCH")
         {
             var actionName = pathSegments[1];
-            var id = pathSegments[0];
 
             foreach (var method in methods)
             {
@@ -223,7 +222,6 @@ public class DynamicApiMiddleware
         if (pathSegments.Length >= 2)
         {
             var actionName = pathSegments[1];
-            var id = pathSegments[0];
 
             foreach (var method in methods)
             {

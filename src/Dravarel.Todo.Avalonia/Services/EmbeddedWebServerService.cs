@@ -59,8 +59,8 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
             .AddApplicationPart(typeof(Dravarel.Todo.Application.ServiceCollectionExtensions).Assembly)
             .AddJsonOptions(options =>
             {
-                // JSON is sent and read with camelCase property names, such as "isDone" for
-                // IsDone.
+                // JSON is sent and read with camelCase property names, such as "isCompleted" for
+                // IsCompleted.
                 options.JsonSerializerOptions.PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase;
             });
 
@@ -74,9 +74,8 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
         // 添加 CORS 支持（仅允许应用自身的前端来源）
         builder.Services.AddCors(options =>
         {
-            // This name must match the UseCors call below. Despite the name, only the origins
-            // returned by GetAllowedOrigins are allowed.
-            options.AddPolicy("AllowAll", policy =>
+            // This name must match the UseCors call below.
+            options.AddPolicy("AllowAppOrigins", policy =>
             {
                 policy.WithOrigins(GetAllowedOrigins())
                     .AllowAnyMethod()
@@ -100,7 +99,7 @@ public class EmbeddedWebServerService : IEmbeddedWebServerService
         }
 
         // HTTP 请求管道
-        app.UseCors("AllowAll");
+        app.UseCors("AllowAppOrigins");
         // UseAuthorization must come after UseCors in the pipeline.
         app.UseAuthorization();
         // 使用动态 API
